@@ -1,0 +1,513 @@
+using System;
+
+using System.CodeDom.Compiler;
+public partial class ExpressionEvaluator
+{
+    private sealed partial class Int64Value : PrimitiveValue
+    {
+        public static Operand CompareValues(Operand left, Operand right)
+        {
+            int flags = 0;
+            // The result holds 1 for equal and 32 for less. Greater leaves it 0. Bit 2 of the
+            // right operand's depth picks an unsigned rather than a signed comparison.
+            if ((right.GetDepth() & 2) != 0)
+            {
+                ulong leftValue = left.ReadUInt64();
+                ulong rightValue = right.ReadUInt64();
+                if (leftValue == rightValue)
+                {
+                    flags |= 1;
+                }
+                else if (leftValue < rightValue)
+                {
+                    flags |= 32;
+                }
+            }
+            else
+            {
+                long leftValue = left.ReadInt64();
+                long rightValue = right.ReadInt64();
+                if (leftValue == rightValue)
+                {
+                    flags |= 1;
+                }
+                else if (leftValue < rightValue)
+                {
+                    flags |= 32;
+                }
+            }
+            return new IntValue(flags);
+        }
+
+        public override IntPtr ToIntPtr()
+        {
+            long value;
+            // On a 32-bit process, IntPtr(long) throws when the value is out of int range. The
+            // value is therefore truncated to its low 32 bits and sign-extended first.
+            if (IntPtr.Size != 4)
+            {
+                value = this.longValue;
+            }
+            else
+            {
+                value = (int)this.longValue;
+            }
+            return new IntPtr(value);
+        }
+
+        public override Type GetValueType()
+        {
+            return typeof(long);
+        }
+
+        public override bool ReadBoolean()
+        {
+            return this.longValue != 0L;
+        }
+
+        public override char ToChar()
+        {
+            // Only the low 16 bits survive the cast.
+            return (char)this.longValue;
+        }
+
+        public static Operand NandValues(Operand left, Operand right)
+        {
+            // By De Morgan, ~a | ~b equals ~(a & b). For example, 0xF0 NAND 0x3C keeps only the
+            // low byte 0xCF above all-ones upper bits.
+            ulong result = ~left.ReadUInt64() | ~right.ReadUInt64();
+            return new Int64Value((long)result);
+        }
+
+        public override sbyte ReadSByte()
+        {
+            return (sbyte)this.longValue;
+        }
+
+        public static Operand MultiplyValues(Operand left, Operand right)
+        {
+            Int64Value result;
+            // Only the right operand's depth bit 2 chooses unsigned handling, and the left operand
+            // is read the same way.
+            if ((right.GetDepth() & 2) != 0)
+            {
+                WideProduct unsignedProduct = new WideProduct();
+                unsignedProduct.MultiplyWide(left.ReadUInt64(), right.ReadUInt64());
+                result = new Int64Value((long)unsignedProduct.Value);
+                // In the unsigned case, any nonzero upper word means the low 64 bits lost part of
+                // the product.
+                if (unsignedProduct.HighValue != 0UL)
+                {
+                    result.SetIndex(4);
+                }
+                return result;
+            }
+
+            long leftValue = left.ReadInt64();
+            long rightValue = right.ReadInt64();
+            WideProduct signedProduct = new WideProduct();
+            signedProduct.Apply(leftValue, rightValue);
+            result = new Int64Value((long)signedProduct.Value);
+            // A signed product fits in 64 bits only when the upper word is the sign extension of
+            // the lower word. That means 0 for a non-negative low word and -1 for a negative one.
+            // For example, -1 * 1 gives a low word of all ones and a high word of -1, so there is
+            // no overflow.
+            long expectedHigh = (long)signedProduct.Value >= 0L ? 0L : -1L;
+            if ((long)signedProduct.HighValue != expectedHigh)
+            {
+                result.SetIndex(8);
+            }
+            return result;
+        }
+
+        public override object GetValue()
+        {
+            return this.longValue;
+        }
+
+        public static Operand RemainderValues(Operand left, Operand right)
+        {
+            // A zero divisor throws DivideByZeroException on either path. In the signed path the
+            // result takes the sign of the dividend, so -7 % 2 is -1.
+            if ((right.GetDepth() & 2) != 0)
+            {
+                ulong leftValue = left.ReadUInt64();
+                ulong rightValue = right.ReadUInt64();
+                return new Int64Value((long)(leftValue % rightValue));
+            }
+            long dividend = left.ReadInt64();
+            long divisor = right.ReadInt64();
+            return new Int64Value(dividend % divisor);
+        }
+
+        public override UIntPtr ReadUIntPtr()
+        {
+            long value;
+            // On 32 bits, only the low 32 bits are kept and zero-extended, because UIntPtr(ulong)
+            // would throw for larger values.
+            if (UIntPtr.Size == 4)
+            {
+                value = (uint)this.longValue;
+            }
+            else
+            {
+                value = this.longValue;
+            }
+            return new UIntPtr((ulong)value);
+        }
+    }
+
+    private abstract class ValueAccessor : PrimitiveValue
+    {
+        protected ValueAccessor()
+        {
+        }
+
+        public override bool IsEmpty()
+        {
+            return true;
+        }
+    }
+
+    private sealed partial class SizedValueFactory : Operand
+    {
+        private uint unsignedValue;
+
+        public override Operand Clone()
+        {
+            return new SizedValueFactory(this.unsignedValue);
+        }
+
+        public override sbyte ReadSByte()
+        {
+            return (sbyte)this.unsignedValue;
+        }
+
+        public override short ReadInt16()
+        {
+            return (short)this.unsignedValue;
+        }
+
+        public override int ReadInt32()
+        {
+            return (int)this.unsignedValue;
+        }
+
+        public override ushort ReadUInt16()
+        {
+            return (ushort)this.unsignedValue;
+        }
+
+        public static Operand NarrowToInt32(Operand operand)
+        {
+            // The bits are reinterpreted as signed, so 0xFFFFFFFF becomes -1.
+            return new IntValue((int)operand.ReadUInt32());
+        }
+
+        public override void AssignValue(object value)
+        {
+            // Convert.ToUInt32 throws OverflowException for negative values or values above
+            // uint.MaxValue. It rounds fractional inputs.
+            this.unsignedValue = Convert.ToUInt32(value);
+        }
+
+        public override byte ReadByte()
+        {
+            return (byte)this.unsignedValue;
+        }
+
+        public override Type GetValueType()
+        {
+            return typeof(uint);
+        }
+
+        public override PrimitiveValue AsCompound()
+        {
+            return new IntValue(this.ReadInt32());
+        }
+
+        public override uint ReadUInt32()
+        {
+            return this.unsignedValue;
+        }
+
+        public override object GetValue()
+        {
+            return this.unsignedValue;
+        }
+    }
+
+    private sealed class ErrorHandler
+    {
+        private int primaryIndex;
+
+        private int secondaryIndex;
+
+        private byte tag;
+
+        public int GetPrimaryIndex()
+        {
+            return this.primaryIndex;
+        }
+
+        public int GetSecondaryIndex()
+        {
+            return this.secondaryIndex;
+        }
+
+        public byte GetTag()
+        {
+            return this.tag;
+        }
+    }
+
+    private sealed partial class ComparisonOperators : PrimitiveValue
+    {
+        private Operand inner;
+
+        private IntPtr handle;
+
+        /// <summary>
+        /// Each Dispatch method routes to the 64-bit or 32-bit implementation, depending on the
+        /// process pointer size.
+        /// </summary>
+        public static Operand DispatchIndirect(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.And(left, right);
+            }
+            return IntValue.BitwiseNor(left, right);
+        }
+
+        public static Operand DispatchIndirectAlt(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.ShiftLeft(left, right);
+            }
+            return IntValue.ShiftLeft(left, right);
+        }
+
+        public override ulong ReadUInt64()
+        {
+            return this.inner.ReadUInt64();
+        }
+
+        public static Operand DispatchNand(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.NandValues(left, right);
+            }
+            return IntValue.BitwiseNand(left, right);
+        }
+
+        public override ushort ReadUInt16()
+        {
+            return this.inner.ReadUInt16();
+        }
+
+        public static Operand DispatchCompare(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.CompareValues(left, right);
+            }
+            return IntValue.SelectLess(left, right);
+        }
+
+        public static Operand DispatchBinaryOp(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.ShiftRight(left, right);
+            }
+            return IntValue.ShiftRight(left, right);
+        }
+
+        public override float ReadSingle()
+        {
+            return this.inner.ReadSingle();
+        }
+
+        public static Operand DispatchRemainder(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.RemainderValues(left, right);
+            }
+            return IntValue.Modulo(left, right);
+        }
+
+        public override long ReadInt64()
+        {
+            return this.inner.ReadInt64();
+        }
+
+        public override uint ReadUInt32()
+        {
+            return this.inner.ReadUInt32();
+        }
+
+        public override int ReadInt32()
+        {
+            return this.inner.ReadInt32();
+        }
+
+        /// <summary>
+        /// The inner operand matches the pointer size, so the delegated reads see a 32-bit or
+        /// 64-bit integer.
+        /// </summary>
+        private static Operand FromNativeInt(IntPtr pointer)
+        {
+            if (IntPtr.Size == 4)
+            {
+                return new IntValue(pointer.ToInt32());
+            }
+            return new Int64Value(pointer.ToInt64());
+        }
+
+        public override Operand Clone()
+        {
+            return new ComparisonOperators(this.handle);
+        }
+
+        public static Operand DispatchMultiply(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.MultiplyValues(left, right);
+            }
+            return IntValue.Multiply(left, right);
+        }
+
+        public static Operand DispatchPairOp(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.Add(left, right);
+            }
+            return IntValue.Add(left, right);
+        }
+
+        public static Operand DispatchUnary(Operand operand)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.WrapInt64(operand);
+            }
+            return IntValue.Wrap(operand);
+        }
+
+        public override short ReadInt16()
+        {
+            return this.inner.ReadInt16();
+        }
+
+        public override UIntPtr ReadUIntPtr()
+        {
+            return this.inner.ReadUIntPtr();
+        }
+
+        /// <summary>
+        /// Truth is taken from the handle itself, not from inner.
+        /// </summary>
+        public override bool ReadBoolean()
+        {
+            return this.handle != IntPtr.Zero;
+        }
+
+        public override Type GetValueType()
+        {
+            return typeof(IntPtr);
+        }
+
+        public static Operand DispatchPairOpAlt(Operand left, Operand right)
+        {
+            if (IntPtr.Size != 4)
+            {
+                return Int64Value.Divide(left, right);
+            }
+            return IntValue.Divide(left, right);
+        }
+
+        /// <summary>
+        /// The value must be a boxed IntPtr, or the cast throws. Both handle and inner are reset
+        /// together so that the delegated reads match the handle.
+        /// </summary>
+        public override void AssignValue(object value)
+        {
+            this.handle = (IntPtr)value;
+            this.inner = FromNativeInt(this.handle);
+        }
+
+        public override double ToDouble()
+        {
+            return this.inner.ToDouble();
+        }
+
+        public override sbyte ReadSByte()
+        {
+            return this.inner.ReadSByte();
+        }
+
+        public override byte ReadByte()
+        {
+            return this.inner.ReadByte();
+        }
+
+        public override IntPtr ToIntPtr()
+        {
+            return this.handle;
+        }
+
+        public override object GetValue()
+        {
+            return this.handle;
+        }
+    }
+
+    private sealed partial class WideProduct
+    {
+        public ulong HighValue;
+
+        public ulong Value;
+
+        /// <summary>
+        /// Schoolbook multiply on 32-bit limbs, so every partial product fits in a ulong. Limb i
+        /// times limb j lands at parts[i + j], with its carry moving up. For example, 2^32 * 2^32
+        /// puts 1 in parts[2], giving Value 0 and HighValue 1.
+        /// </summary>
+        public void MultiplyWide(ulong left, ulong right)
+        {
+            uint[] leftParts = new uint[2];
+            uint[] rightParts = new uint[2];
+            uint[] parts = new uint[4];
+            leftParts[0] = (uint)left;
+            leftParts[1] = (uint)(left >> 32);
+            rightParts[0] = (uint)right;
+            rightParts[1] = (uint)(right >> 32);
+            for (int i = 0; i < 2; i++)
+            {
+                for (int j = 0; j < 2; j++)
+                {
+                    ulong product = leftParts[i] * (ulong)rightParts[j];
+                    int index = i + j;
+                    uint carry = AddWrap(ref parts[index++], (uint)product);
+                    // This sum cannot wrap. The largest partial product is (2^32 - 1)^2, whose
+                    // high half is 0xFFFFFFFE, so adding a carry of 1 gives at most 0xFFFFFFFF.
+                    carry = AddWrap(ref parts[index++], (uint)(product >> 32) + carry);
+                    // Carry propagation stops at the fourth limb, because a 64 by 64-bit product
+                    // always fits in 128 bits.
+                    while (index < 4 && carry != 0u)
+                    {
+                        carry = AddWrap(ref parts[index++], carry);
+                    }
+                }
+            }
+            this.Value = parts[0] + ((ulong)parts[1] << 32);
+            this.HighValue = parts[2] + ((ulong)parts[3] << 32);
+        }
+    }
+}
