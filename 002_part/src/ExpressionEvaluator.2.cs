@@ -8,9 +8,9 @@ public partial class ExpressionEvaluator
 	private sealed partial class WideProduct
 	{
 		/// <summary>
-		/// Negates the 128-bit value held in BDAC42AF and Value. When the low word was zero, the
-		/// borrow carries into BDAC42AF. For example, 1 (BDAC42AF 0, Value 1) becomes Value
-		/// 0xFFFFFFFFFFFFFFFF and BDAC42AF all ones, which is -1.
+		/// Negates the 128-bit value held in HighValue and Value. When the low word was zero, the
+		/// borrow carries into HighValue. For example, 1 (HighValue 0, Value 1) becomes Value
+		/// 0xFFFFFFFFFFFFFFFF and HighValue all ones, which is -1.
 		/// </summary>
 		public void Process()
 		{
@@ -18,9 +18,9 @@ public partial class ExpressionEvaluator
 			Value = (ulong)-(long)Value;
 			if (low == 0)
 			{
-				BDAC42AF -= 1;
+				HighValue -= 1;
 			}
-			BDAC42AF = ~BDAC42AF;
+			HighValue = ~HighValue;
 		}
 
 		/// <summary>
