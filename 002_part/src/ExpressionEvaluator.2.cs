@@ -469,9 +469,9 @@ public partial class ExpressionEvaluator
 				{
 					flags |= 8;
 				}
-				if ((double) bits >= 9.223372036854776E+18)
+				if (number >= 9.223372036854776E+18)
 				{
-					ulong shifted = (ulong) ((long) bits - 9.223372036854776E+18);
+					ulong shifted = (ulong) (number - 9.223372036854776E+18);
 					bits = (ulong) ((long) shifted + long.MinValue);
 				}
 			}
