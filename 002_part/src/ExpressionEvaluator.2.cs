@@ -77,6 +77,11 @@ public partial class ExpressionEvaluator
 	{
 		private short shortValue;
 
+		public ShortValue(short value)
+		{
+			shortValue = value;
+		}
+
 		public override short ReadInt16()
 		{
 			return shortValue;
@@ -140,6 +145,11 @@ public partial class ExpressionEvaluator
 	{
 		private bool boolValue;
 
+		public BoolValue(bool value)
+		{
+			boolValue = value;
+		}
+
 		public override PrimitiveValue AsCompound()
 		{
 			return new IntValue(ReadInt32());
@@ -170,6 +180,11 @@ public partial class ExpressionEvaluator
 	private sealed partial class BinaryOperations : PrimitiveValue
 	{
 		private float floatValue;
+
+		public BinaryOperations(float value)
+		{
+			floatValue = value;
+		}
 
 		public static Operand Divide(Operand left, Operand right)
 		{
@@ -359,6 +374,11 @@ public partial class ExpressionEvaluator
 	{
 		private double doubleValue;
 
+		public DoubleValue(double value)
+		{
+			doubleValue = value;
+		}
+
 		public static Operand Remainder(Operand left, Operand right)
 		{
 			double num = left.ToDouble();
@@ -514,6 +534,11 @@ public partial class ExpressionEvaluator
 			return doubleValue;
 		}
 
+		public override object GetValue()
+		{
+			return doubleValue;
+		}
+
 		public override ushort ReadUInt16()
 		{
 			return (ushort) doubleValue;
@@ -528,6 +553,11 @@ public partial class ExpressionEvaluator
 	private sealed partial class MethodBaseValue : PrimitiveValue
 	{
 		private MethodBase method;
+
+		public MethodBaseValue(MethodBase method)
+		{
+			this.method = method;
+		}
 
 		public override nint ToIntPtr()
 		{
@@ -559,6 +589,11 @@ public partial class ExpressionEvaluator
 	private sealed partial class DeferredValue : ValueAccessor
 	{
 		private Operand inner;
+
+		public DeferredValue(Operand inner)
+		{
+			this.inner = inner;
+		}
 
 		public override object GetFieldValue(FieldInfo field)
 		{

@@ -1,10 +1,18 @@
 using System;
 
 using System.CodeDom.Compiler;
+using System.Reflection;
 public partial class ExpressionEvaluator
 {
     private sealed partial class Int64Value : PrimitiveValue
     {
+        private long longValue;
+
+        public Int64Value(long value)
+        {
+            this.longValue = value;
+        }
+
         public static Operand CompareValues(Operand left, Operand right)
         {
             int flags = 0;
@@ -155,6 +163,122 @@ public partial class ExpressionEvaluator
             }
             return new UIntPtr((ulong)value);
         }
+
+        public override void AssignValue(object value)
+        {
+            this.longValue = Convert.ToInt64(value);
+        }
+
+        public override Operand Clone()
+        {
+            return new Int64Value(this.longValue);
+        }
+
+        public override byte ReadByte()
+        {
+            return (byte)this.longValue;
+        }
+
+        public override short ReadInt16()
+        {
+            return (short)this.longValue;
+        }
+
+        public override ushort ReadUInt16()
+        {
+            return (ushort)this.longValue;
+        }
+
+        public override int ReadInt32()
+        {
+            return (int)this.longValue;
+        }
+
+        public override uint ReadUInt32()
+        {
+            return (uint)this.longValue;
+        }
+
+        public override long ReadInt64()
+        {
+            return this.longValue;
+        }
+
+        public override ulong ReadUInt64()
+        {
+            return (ulong)this.longValue;
+        }
+
+        public override float ReadSingle()
+        {
+            return this.longValue;
+        }
+
+        public override double ToDouble()
+        {
+            return this.longValue;
+        }
+
+        public static Operand And(Operand left, Operand right)
+        {
+            return new Int64Value(left.ReadInt64() & right.ReadInt64());
+        }
+
+        public static Operand Add(Operand left, Operand right)
+        {
+            Int64Value result;
+            // Flags as in MultiplyValues: 4 when the unsigned sum carries out of 64 bits, 8 when
+            // the signed sum takes a sign that neither operand has.
+            if ((right.GetDepth() & 2) != 0)
+            {
+                ulong leftValue = left.ReadUInt64();
+                ulong sum = leftValue + right.ReadUInt64();
+                result = new Int64Value((long)sum);
+                if (sum < leftValue)
+                {
+                    result.SetIndex(4);
+                }
+                return result;
+            }
+            long leftSigned = left.ReadInt64();
+            long rightSigned = right.ReadInt64();
+            result = new Int64Value(leftSigned + rightSigned);
+            if (((leftSigned ^ result.longValue) & (rightSigned ^ result.longValue)) < 0L)
+            {
+                result.SetIndex(8);
+            }
+            return result;
+        }
+
+        public static Operand Divide(Operand left, Operand right)
+        {
+            // A zero divisor throws DivideByZeroException on either path.
+            if ((right.GetDepth() & 2) != 0)
+            {
+                return new Int64Value((long)(left.ReadUInt64() / right.ReadUInt64()));
+            }
+            return new Int64Value(left.ReadInt64() / right.ReadInt64());
+        }
+
+        public static Operand ShiftLeft(Operand left, Operand right)
+        {
+            return new Int64Value(left.ReadInt64() << right.ReadInt32());
+        }
+
+        public static Operand ShiftRight(Operand left, Operand right)
+        {
+            // Unsigned shifts in zeros; signed copies the sign bit.
+            if ((right.GetDepth() & 2) != 0)
+            {
+                return new Int64Value((long)(left.ReadUInt64() >> right.ReadInt32()));
+            }
+            return new Int64Value(left.ReadInt64() >> right.ReadInt32());
+        }
+
+        public static Operand WrapInt64(Operand operand)
+        {
+            return new Int64Value(operand.ReadInt64());
+        }
     }
 
     private abstract class ValueAccessor : PrimitiveValue
@@ -172,6 +296,11 @@ public partial class ExpressionEvaluator
     private sealed partial class SizedValueFactory : Operand
     {
         private uint unsignedValue;
+
+        public SizedValueFactory(uint value)
+        {
+            this.unsignedValue = value;
+        }
 
         public override Operand Clone()
         {
@@ -266,6 +395,12 @@ public partial class ExpressionEvaluator
         private Operand inner;
 
         private IntPtr handle;
+
+        public ComparisonOperators(IntPtr handle)
+        {
+            this.handle = handle;
+            this.inner = FromNativeInt(handle);
+        }
 
         /// <summary>
         /// Each Dispatch method routes to the 64-bit or 32-bit implementation, depending on the
@@ -508,6 +643,362 @@ public partial class ExpressionEvaluator
             }
             this.Value = parts[0] + ((ulong)parts[1] << 32);
             this.HighValue = parts[2] + ((ulong)parts[3] << 32);
+        }
+    }
+
+    /// <summary>
+    /// The base of every typed value. A read that a type does not override throws
+    /// InvalidCastException.
+    /// </summary>
+    private abstract class Operand
+    {
+        private int flags;
+
+        /// <summary>
+        /// The flags value: bit 2, set by the caller, asks for unsigned handling; a result carries
+        /// 4 for unsigned overflow and 8 for signed overflow or out of range.
+        /// </summary>
+        public int GetDepth()
+        {
+            return this.flags;
+        }
+
+        public void SetIndex(int value)
+        {
+            this.flags = value;
+        }
+
+        public abstract Operand Clone();
+
+        public abstract object GetValue();
+
+        public abstract void AssignValue(object value);
+
+        public abstract PrimitiveValue AsCompound();
+
+        public virtual Type GetValueType()
+        {
+            return this.GetValue().GetType();
+        }
+
+        public virtual bool IsEmpty()
+        {
+            return false;
+        }
+
+        public virtual object GetFieldValue(FieldInfo field)
+        {
+            return field.GetValue(this.GetValue());
+        }
+
+        /// <summary>
+        /// The field is set on the boxed value, which is then written back, so a field set on a
+        /// struct held elsewhere, such as an array element, reaches its holder.
+        /// </summary>
+        public virtual void SetFieldValue(FieldInfo field, object value)
+        {
+            object target = this.GetValue();
+            field.SetValue(target, value);
+            this.AssignValue(target);
+        }
+
+        public virtual sbyte ReadSByte()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual byte ReadByte()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual short ReadInt16()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual ushort ReadUInt16()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual int ReadInt32()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual uint ReadUInt32()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual long ReadInt64()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual ulong ReadUInt64()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual float ReadSingle()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual double ToDouble()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual char ToChar()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual bool ReadBoolean()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual IntPtr ToIntPtr()
+        {
+            throw new InvalidCastException();
+        }
+
+        public virtual UIntPtr ReadUIntPtr()
+        {
+            throw new InvalidCastException();
+        }
+    }
+
+    private abstract class PrimitiveValue : Operand
+    {
+        public override PrimitiveValue AsCompound()
+        {
+            return this;
+        }
+    }
+
+    private sealed class IntValue : PrimitiveValue
+    {
+        private int intValue;
+
+        public IntValue(int value)
+        {
+            this.intValue = value;
+        }
+
+        public override object GetValue()
+        {
+            return this.intValue;
+        }
+
+        public override Type GetValueType()
+        {
+            return typeof(int);
+        }
+
+        public override void AssignValue(object value)
+        {
+            this.intValue = Convert.ToInt32(value);
+        }
+
+        public override Operand Clone()
+        {
+            return new IntValue(this.intValue);
+        }
+
+        public override sbyte ReadSByte()
+        {
+            return (sbyte)this.intValue;
+        }
+
+        public override byte ReadByte()
+        {
+            return (byte)this.intValue;
+        }
+
+        public override short ReadInt16()
+        {
+            return (short)this.intValue;
+        }
+
+        public override ushort ReadUInt16()
+        {
+            return (ushort)this.intValue;
+        }
+
+        public override int ReadInt32()
+        {
+            return this.intValue;
+        }
+
+        public override uint ReadUInt32()
+        {
+            return (uint)this.intValue;
+        }
+
+        public override long ReadInt64()
+        {
+            return this.intValue;
+        }
+
+        public override ulong ReadUInt64()
+        {
+            // The 32 bits are taken as unsigned, so -1 reads as 0xFFFFFFFF.
+            return (uint)this.intValue;
+        }
+
+        public override float ReadSingle()
+        {
+            return this.intValue;
+        }
+
+        public override double ToDouble()
+        {
+            return this.intValue;
+        }
+
+        public override char ToChar()
+        {
+            return (char)this.intValue;
+        }
+
+        public override bool ReadBoolean()
+        {
+            return this.intValue != 0;
+        }
+
+        public override IntPtr ToIntPtr()
+        {
+            return new IntPtr(this.intValue);
+        }
+
+        public override UIntPtr ReadUIntPtr()
+        {
+            return new UIntPtr((uint)this.intValue);
+        }
+
+        /// <summary>
+        /// The 32-bit twin of Int64Value.CompareValues: 1 for equal, 32 for less, 0 for greater.
+        /// </summary>
+        public static Operand SelectLess(Operand left, Operand right)
+        {
+            int flags = 0;
+            if ((right.GetDepth() & 2) != 0)
+            {
+                uint leftValue = left.ReadUInt32();
+                uint rightValue = right.ReadUInt32();
+                if (leftValue == rightValue)
+                {
+                    flags |= 1;
+                }
+                else if (leftValue < rightValue)
+                {
+                    flags |= 32;
+                }
+            }
+            else
+            {
+                int leftValue = left.ReadInt32();
+                int rightValue = right.ReadInt32();
+                if (leftValue == rightValue)
+                {
+                    flags |= 1;
+                }
+                else if (leftValue < rightValue)
+                {
+                    flags |= 32;
+                }
+            }
+            return new IntValue(flags);
+        }
+
+        /// <summary>
+        /// Keeps the low 32 bits of a result worked out in 64: with the right operand's bit 2, of
+        /// the unsigned one, flagged 4 when it does not fit; else of the signed one, flagged 8.
+        /// </summary>
+        private static Operand Narrow(Operand right, ulong unsignedResult, long signedResult)
+        {
+            IntValue result;
+            if ((right.GetDepth() & 2) != 0)
+            {
+                result = new IntValue((int)unsignedResult);
+                if (unsignedResult > uint.MaxValue)
+                {
+                    result.SetIndex(4);
+                }
+                return result;
+            }
+            result = new IntValue((int)signedResult);
+            if (signedResult != result.intValue)
+            {
+                result.SetIndex(8);
+            }
+            return result;
+        }
+
+        public static Operand Multiply(Operand left, Operand right)
+        {
+            return Narrow(right, (ulong)left.ReadUInt32() * right.ReadUInt32(),
+                (long)left.ReadInt32() * right.ReadInt32());
+        }
+
+        public static Operand Add(Operand left, Operand right)
+        {
+            return Narrow(right, (ulong)left.ReadUInt32() + right.ReadUInt32(),
+                (long)left.ReadInt32() + right.ReadInt32());
+        }
+
+        public static Operand Divide(Operand left, Operand right)
+        {
+            // A zero divisor throws DivideByZeroException on either path.
+            if ((right.GetDepth() & 2) != 0)
+            {
+                return new IntValue((int)(left.ReadUInt32() / right.ReadUInt32()));
+            }
+            return new IntValue(left.ReadInt32() / right.ReadInt32());
+        }
+
+        public static Operand Modulo(Operand left, Operand right)
+        {
+            if ((right.GetDepth() & 2) != 0)
+            {
+                return new IntValue((int)(left.ReadUInt32() % right.ReadUInt32()));
+            }
+            return new IntValue(left.ReadInt32() % right.ReadInt32());
+        }
+
+        public static Operand ShiftLeft(Operand left, Operand right)
+        {
+            return new IntValue(left.ReadInt32() << right.ReadInt32());
+        }
+
+        public static Operand ShiftRight(Operand left, Operand right)
+        {
+            // Unsigned shifts in zeros; signed copies the sign bit.
+            if ((right.GetDepth() & 2) != 0)
+            {
+                return new IntValue((int)(left.ReadUInt32() >> right.ReadInt32()));
+            }
+            return new IntValue(left.ReadInt32() >> right.ReadInt32());
+        }
+
+        public static Operand BitwiseNand(Operand left, Operand right)
+        {
+            return new IntValue(~(left.ReadInt32() & right.ReadInt32()));
+        }
+
+        public static Operand BitwiseNor(Operand left, Operand right)
+        {
+            return new IntValue(~(left.ReadInt32() | right.ReadInt32()));
+        }
+
+        public static Operand Wrap(Operand operand)
+        {
+            return new IntValue(operand.ReadInt32());
         }
     }
 }
