@@ -12,16 +12,14 @@ using System.Threading.Tasks;
 
 namespace SocksRelayServer
 {
-    public interface ISocksRelayServer : IDisposable
+    /// <summary>
+    /// What HxSocksHelper hands its callers; none of them calls a member through it.
+    /// </summary>
+    public interface ISocksRelayServer
     {
-        IPEndPoint LocalEndPoint { get; }
-
-        void Start();
-
-        void Stop();
     }
 
-    public class SocksRelayServer : ISocksRelayServer
+    public class SocksRelayServer : ISocksRelayServer, IDisposable
     {
         private readonly IPEndPoint remoteEndPoint;
         private readonly ConcurrentDictionary<TcpClient, bool> connections = new ConcurrentDictionary<TcpClient, bool>();
