@@ -186,6 +186,15 @@ namespace Mivetro.SocksHelper.Tests
             Assert.False(await HxSocksHelper.TestConnect("127.0.0.1----user----pass"));
         }
 
+        private static TcpClient BridgeConnect(int port, int target)
+        {
+            var client = Connect(port);
+            client.GetStream().Write(Encoding.ASCII.GetBytes($"CONNECT 127.0.0.1:{target} HTTP/1.1\r\n\r\n"));
+            var established = "HTTP/1.1 200 Connection Established\r\n\r\n";
+            Assert.Equal(established, Encoding.ASCII.GetString(Read(client, established.Length)));
+            return client;
+        }
+
         [Fact]
         public void BridgeTunnelsConnectOnlyAndStopFreesThePort()
         {
@@ -199,11 +208,8 @@ namespace Mivetro.SocksHelper.Tests
                 var port = HxSocksHelper.GetFreeTcpPort();
                 var bridge = create(port);
                 bridge.Start();
-                using (var client = Connect(port))
+                using (var client = BridgeConnect(port, upstream.EchoPort))
                 {
-                    client.GetStream().Write(Encoding.ASCII.GetBytes($"CONNECT 127.0.0.1:{upstream.EchoPort} HTTP/1.1\r\n\r\n"));
-                    var established = "HTTP/1.1 200 Connection Established\r\n\r\n";
-                    Assert.Equal(established, Encoding.ASCII.GetString(Read(client, established.Length)));
                     AssertEcho(client);
                 }
                 using (var client = Connect(port))
@@ -214,6 +220,23 @@ namespace Mivetro.SocksHelper.Tests
                 bridge.Stop();
                 Assert.True(CanBind(port));
             }
+        }
+
+        [Fact]
+        public void BridgeOpensNoNewTunnelAfterTheClientCloses()
+        {
+            var target = new TcpListener(IPAddress.Loopback, 0);
+            target.Start();
+            var port = HxSocksHelper.GetFreeTcpPort();
+            var bridge = new Socks5HttpProxyBridge(upstream.AddrInfo, port);
+            bridge.Start();
+            BridgeConnect(port, ((IPEndPoint)target.LocalEndpoint).Port).Close();
+            target.AcceptTcpClient().Close();
+            // The bridge waits a second before it would reconnect.
+            Thread.Sleep(1500);
+            Assert.False(target.Pending());
+            bridge.Stop();
+            target.Stop();
         }
 
         [Fact]

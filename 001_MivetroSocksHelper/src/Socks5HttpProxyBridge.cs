@@ -135,8 +135,9 @@ namespace Mivetro.SocksHelper
             if (!int.TryParse(hostPort[1], out int targetPort)) return;
             
             Console.WriteLine($"请求隧道: {targetHost}:{targetPort}");
-            // When either direction ends, a fresh SOCKS connection is opened and another 200 reply
-            // is sent on the same client stream, repeating until Stop is called.
+            // When the SOCKS side ends, a fresh SOCKS connection is opened and another 200 reply
+            // is sent on the same client stream, repeating until Stop is called or the client
+            // closes.
             while (!token.IsCancellationRequested)
             {
                 try
@@ -152,8 +153,9 @@ namespace Mivetro.SocksHelper
                     var t1 = clientStream.CopyToAsync(socksStream, token);
                     var t2 = socksStream.CopyToAsync(clientStream, token);
 
-                    // 哪一端断开，就准备重连
+                    // SOCKS 一端断开就准备重连；客户端断开则结束
                     await Task.WhenAny(t1, t2);
+                    if (t1.IsCompleted) return;
                     Console.WriteLine("连接断开，准备重连...");
                 }
                 catch (Exception ex)
