@@ -412,7 +412,7 @@ public partial class ExpressionEvaluator
             {
                 return Int64Value.And(left, right);
             }
-            return IntValue.BitwiseNor(left, right);
+            return IntValue.And(left, right);
         }
 
         public static Operand DispatchIndirectAlt(Operand left, Operand right)
@@ -989,6 +989,11 @@ public partial class ExpressionEvaluator
         public static Operand BitwiseNand(Operand left, Operand right)
         {
             return new IntValue(~(left.ReadInt32() & right.ReadInt32()));
+        }
+
+        public static Operand And(Operand left, Operand right)
+        {
+            return new IntValue(left.ReadInt32() & right.ReadInt32());
         }
 
         public static Operand BitwiseNor(Operand left, Operand right)
