@@ -231,7 +231,7 @@ namespace Mivetro.SocksHelper.Tests
             var bridge = new Socks5HttpProxyBridge(upstream.AddrInfo, port);
             bridge.Start();
             BridgeConnect(port, ((IPEndPoint)target.LocalEndpoint).Port).Close();
-            target.AcceptTcpClient().Close();
+            using var tunnel = target.AcceptTcpClient();
             // The bridge waits a second before it would reconnect.
             Thread.Sleep(1500);
             Assert.False(target.Pending());
