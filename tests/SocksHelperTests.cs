@@ -14,32 +14,41 @@ using Xunit;
 namespace Mivetro.SocksHelper.Tests
 {
     /// <summary>
-    /// Starts microsocks with a login on a free loopback port, and a loopback echo server as the
-    /// target; stops both at the end.
+    /// Starts microsocks on free loopback ports, one with a login and one without, and a loopback
+    /// echo server as the target; stops them all at the end.
     /// </summary>
     public sealed class UpstreamFixture : IDisposable
     {
         public readonly int ProxyPort = HxSocksHelper.GetFreeTcpPort();
+        public readonly int NoLoginProxyPort = HxSocksHelper.GetFreeTcpPort();
         public readonly TcpListener Echo = new TcpListener(IPAddress.Loopback, 0);
         private readonly Process proxy;
+        private readonly Process noLoginProxy;
 
         public UpstreamFixture()
         {
             Echo.Start();
             _ = EchoLoop();
-            proxy = Process.Start("microsocks", $"-i 127.0.0.1 -p {ProxyPort} -u user -P pass");
+            proxy = StartProxy(ProxyPort, " -u user -P pass");
+            noLoginProxy = StartProxy(NoLoginProxyPort, "");
+        }
+
+        private static Process StartProxy(int port, string login)
+        {
+            var started = Process.Start("microsocks", $"-i 127.0.0.1 -p {port}{login}");
             for (var tries = 0; tries < 50; tries++)
             {
                 try
                 {
-                    using var probe = new TcpClient("127.0.0.1", ProxyPort);
-                    return;
+                    using var probe = new TcpClient("127.0.0.1", port);
+                    break;
                 }
                 catch (SocketException)
                 {
                     Thread.Sleep(100);
                 }
             }
+            return started;
         }
 
         public int EchoPort => ((IPEndPoint)Echo.LocalEndpoint).Port;
@@ -72,6 +81,8 @@ namespace Mivetro.SocksHelper.Tests
         {
             proxy.Kill();
             proxy.Dispose();
+            noLoginProxy.Kill();
+            noLoginProxy.Dispose();
             Echo.Stop();
         }
     }
@@ -202,6 +213,7 @@ namespace Mivetro.SocksHelper.Tests
             {
                 port => new Socks5HttpProxyBridge(upstream.AddrInfo, port),
                 port => new Socks5HttpProxyBridge("127.0.0.1", upstream.ProxyPort, "user", "pass", port),
+                port => new Socks5HttpProxyBridge($"127.0.0.1:{upstream.NoLoginProxyPort}", port),
             };
             foreach (var create in bridges)
             {

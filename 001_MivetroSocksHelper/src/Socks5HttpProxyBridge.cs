@@ -176,25 +176,29 @@ namespace Mivetro.SocksHelper
             var sstream = client.GetStream();
             byte[] buffer = new byte[4096];
 
-            // 1. 问候包：要求用用户名/密码
-            await sstream.WriteAsync(new byte[] { 0x05, 0x01, 0x02 }, 0, 3, token);
+            // 1. 问候包：要求用用户名/密码；缺用户名或密码时要求无认证，同 HxSocksHelper.TestConnect
+            byte method = string.IsNullOrEmpty(_username) || string.IsNullOrEmpty(_password) ? (byte)0x00 : (byte)0x02;
+            await sstream.WriteAsync(new byte[] { 0x05, 0x01, method }, 0, 3, token);
             if (await sstream.ReadAsync(buffer, 0, buffer.Length, token) < 2 ||
-                buffer[1] != 0x02)
+                buffer[1] != method)
                 throw new Exception("SOCKS5 不支持用户名/密码");
 
             // 2. 用户名/密码认证
-            byte[] user = Encoding.ASCII.GetBytes(_username);
-            byte[] pass = Encoding.ASCII.GetBytes(_password);
-            byte[] authReq = new byte[3 + user.Length + pass.Length];
-            authReq[0] = 0x01; // 版本
-            authReq[1] = (byte)user.Length;
-            Array.Copy(user, 0, authReq, 2, user.Length);
-            authReq[2 + user.Length] = (byte)pass.Length;
-            Array.Copy(pass, 0, authReq, 3 + user.Length, pass.Length);
-            await sstream.WriteAsync(authReq, 0, authReq.Length, token);
-            if (await sstream.ReadAsync(buffer, 0, buffer.Length, token) < 2 ||
-                buffer[1] != 0x00)
-                throw new Exception("SOCKS5 认证失败");
+            if (method == 0x02)
+            {
+                byte[] user = Encoding.ASCII.GetBytes(_username);
+                byte[] pass = Encoding.ASCII.GetBytes(_password);
+                byte[] authReq = new byte[3 + user.Length + pass.Length];
+                authReq[0] = 0x01; // 版本
+                authReq[1] = (byte)user.Length;
+                Array.Copy(user, 0, authReq, 2, user.Length);
+                authReq[2 + user.Length] = (byte)pass.Length;
+                Array.Copy(pass, 0, authReq, 3 + user.Length, pass.Length);
+                await sstream.WriteAsync(authReq, 0, authReq.Length, token);
+                if (await sstream.ReadAsync(buffer, 0, buffer.Length, token) < 2 ||
+                    buffer[1] != 0x00)
+                    throw new Exception("SOCKS5 认证失败");
+            }
 
             // 3. CONNECT 请求
             byte[] hostBytes = Encoding.ASCII.GetBytes(targetHost);
