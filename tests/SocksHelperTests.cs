@@ -195,6 +195,14 @@ namespace Mivetro.SocksHelper.Tests
             Assert.False(await HxSocksHelper.TestConnect(proxy));
             Assert.False(await HxSocksHelper.TestConnect($"127.0.0.1:{HxSocksHelper.GetFreeTcpPort()}", "user", "pass"));
             Assert.False(await HxSocksHelper.TestConnect("127.0.0.1----user----pass"));
+
+            // A server that takes the connection but never answers the greeting.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var test = HxSocksHelper.TestConnect($"127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}", timeout: 500);
+            Assert.Same(test, await Task.WhenAny(test, Task.Delay(5000)));
+            Assert.False(await test);
+            silent.Stop();
         }
 
         private static TcpClient BridgeConnect(int port, int target)

@@ -137,8 +137,7 @@ namespace Mivetro.SocksHelper
                     var connectTask = client.ConnectAsync(remoteIp, remotePort);
                     var delayTask = Task.Delay(timeout);
 
-                    // The timeout only bounds the connect; the later reads have no timeout of
-                    // their own.
+                    // The timeout bounds the connect, and each later read on its own.
                     if (await Task.WhenAny(connectTask, delayTask) != connectTask || !client.Connected)
                         return false;
 
@@ -157,7 +156,7 @@ namespace Mivetro.SocksHelper
                     byte[] response = new byte[2];
                     // A single read may return fewer than two bytes, and that case is treated as
                     // failure.
-                    var authRead = await stream.ReadAsync(response, 0, response.Length);
+                    var authRead = await stream.ReadAsync(response, 0, response.Length).WaitAsync(TimeSpan.FromMilliseconds(timeout));
                     if (authRead != 2 || response[0] != 0x05)
                     {
                         return false;
@@ -175,7 +174,7 @@ namespace Mivetro.SocksHelper
                         await stream.WriteAsync(authReq, 0, authReq.Length);
 
                         byte[] authResp = new byte[2];
-                        int read = await stream.ReadAsync(authResp, 0, authResp.Length);
+                        int read = await stream.ReadAsync(authResp, 0, authResp.Length).WaitAsync(TimeSpan.FromMilliseconds(timeout));
                         // The sub-negotiation reply must be version 1 with status 0 for success.
                         return read == 2 && authResp[0] == 0x01 && authResp[1] == 0x00;
                     }
