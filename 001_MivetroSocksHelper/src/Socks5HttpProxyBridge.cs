@@ -172,58 +172,67 @@ namespace Mivetro.SocksHelper
         {
             var token = _cts.Token;
             var client = new TcpClient();
-            await client.ConnectAsync(_socksHost, _socksPort);
-            var sstream = client.GetStream();
-            byte[] buffer = new byte[4096];
-
-            // 1. 问候包：要求用用户名/密码；缺用户名或密码时要求无认证，同 HxSocksHelper.TestConnect
-            byte method = string.IsNullOrEmpty(_username) || string.IsNullOrEmpty(_password) ? (byte)0x00 : (byte)0x02;
-            await sstream.WriteAsync(new byte[] { 0x05, 0x01, method }, 0, 3, token);
-            if (await sstream.ReadAsync(buffer, 0, buffer.Length, token) < 2 ||
-                buffer[1] != method)
-                throw new Exception("SOCKS5 不支持用户名/密码");
-
-            // 2. 用户名/密码认证
-            if (method == 0x02)
+            try
             {
-                byte[] user = Encoding.ASCII.GetBytes(_username);
-                byte[] pass = Encoding.ASCII.GetBytes(_password);
-                byte[] authReq = new byte[3 + user.Length + pass.Length];
-                authReq[0] = 0x01; // 版本
-                authReq[1] = (byte)user.Length;
-                Array.Copy(user, 0, authReq, 2, user.Length);
-                authReq[2 + user.Length] = (byte)pass.Length;
-                Array.Copy(pass, 0, authReq, 3 + user.Length, pass.Length);
-                await sstream.WriteAsync(authReq, 0, authReq.Length, token);
+                await client.ConnectAsync(_socksHost, _socksPort);
+                var sstream = client.GetStream();
+                byte[] buffer = new byte[4096];
+
+                // 1. 问候包：要求用用户名/密码；缺用户名或密码时要求无认证，同 HxSocksHelper.TestConnect
+                byte method = string.IsNullOrEmpty(_username) || string.IsNullOrEmpty(_password) ? (byte)0x00 : (byte)0x02;
+                await sstream.WriteAsync(new byte[] { 0x05, 0x01, method }, 0, 3, token);
+                if (await sstream.ReadAsync(buffer, 0, buffer.Length, token) < 2 ||
+                    buffer[1] != method)
+                    throw new Exception("SOCKS5 不支持用户名/密码");
+
+                // 2. 用户名/密码认证
+                if (method == 0x02)
+                {
+                    byte[] user = Encoding.ASCII.GetBytes(_username);
+                    byte[] pass = Encoding.ASCII.GetBytes(_password);
+                    byte[] authReq = new byte[3 + user.Length + pass.Length];
+                    authReq[0] = 0x01; // 版本
+                    authReq[1] = (byte)user.Length;
+                    Array.Copy(user, 0, authReq, 2, user.Length);
+                    authReq[2 + user.Length] = (byte)pass.Length;
+                    Array.Copy(pass, 0, authReq, 3 + user.Length, pass.Length);
+                    await sstream.WriteAsync(authReq, 0, authReq.Length, token);
+                    if (await sstream.ReadAsync(buffer, 0, buffer.Length, token) < 2 ||
+                        buffer[1] != 0x00)
+                        throw new Exception("SOCKS5 认证失败");
+                }
+
+                // 3. CONNECT 请求
+                byte[] hostBytes = Encoding.ASCII.GetBytes(targetHost);
+                // The request is 7 bytes plus the host: version, command, reserved, address type,
+                // length byte, host, and a 2-byte port. Lengths over 255 bytes get a truncated length
+                // byte.
+                byte[] connReq = new byte[7 + hostBytes.Length];
+                connReq[0] = 0x05;
+                connReq[1] = 0x01; // CONNECT
+                connReq[2] = 0x00;
+                connReq[3] = 0x03; // DOMAIN
+                connReq[4] = (byte)hostBytes.Length;
+                Array.Copy(hostBytes, 0, connReq, 5, hostBytes.Length);
+                // The port is written big-endian, e.g. 443 becomes 0x01 0xBB.
+                connReq[5 + hostBytes.Length] = (byte)(targetPort >> 8);
+                connReq[6 + hostBytes.Length] = (byte)(targetPort & 0xFF);
+
+                await sstream.WriteAsync(connReq, 0, connReq.Length, token);
+                // Only the reply status byte is checked. Any bound address bytes left unread in the
+                // same read are discarded with the buffer.
                 if (await sstream.ReadAsync(buffer, 0, buffer.Length, token) < 2 ||
                     buffer[1] != 0x00)
-                    throw new Exception("SOCKS5 认证失败");
+                    throw new Exception("SOCKS5 CONNECT 失败");
+
+                return client; // 认证+CONNECT 都通过才返回
             }
-
-            // 3. CONNECT 请求
-            byte[] hostBytes = Encoding.ASCII.GetBytes(targetHost);
-            // The request is 7 bytes plus the host: version, command, reserved, address type,
-            // length byte, host, and a 2-byte port. Lengths over 255 bytes get a truncated length
-            // byte.
-            byte[] connReq = new byte[7 + hostBytes.Length];
-            connReq[0] = 0x05;
-            connReq[1] = 0x01; // CONNECT
-            connReq[2] = 0x00;
-            connReq[3] = 0x03; // DOMAIN
-            connReq[4] = (byte)hostBytes.Length;
-            Array.Copy(hostBytes, 0, connReq, 5, hostBytes.Length);
-            // The port is written big-endian, e.g. 443 becomes 0x01 0xBB.
-            connReq[5 + hostBytes.Length] = (byte)(targetPort >> 8);
-            connReq[6 + hostBytes.Length] = (byte)(targetPort & 0xFF);
-
-            await sstream.WriteAsync(connReq, 0, connReq.Length, token);
-            // Only the reply status byte is checked. Any bound address bytes left unread in the
-            // same read are discarded with the buffer.
-            if (await sstream.ReadAsync(buffer, 0, buffer.Length, token) < 2 ||
-                buffer[1] != 0x00)
-                throw new Exception("SOCKS5 CONNECT 失败");
-
-            return client; // 认证+CONNECT 都通过才返回
+            catch
+            {
+                // 握手失败时关闭连接，不留给重连循环泄漏
+                client.Dispose();
+                throw;
+            }
         }
     }
 }
