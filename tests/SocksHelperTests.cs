@@ -256,6 +256,18 @@ namespace Mivetro.SocksHelper.Tests
             Thread.Sleep(1500);
             Assert.False(target.Pending());
             bridge.Stop();
+
+            // A proxy that drops each connection makes the bridge retry; the client leaves meanwhile.
+            bridge = new Socks5HttpProxyBridge("127.0.0.1", ((IPEndPoint)target.LocalEndpoint).Port, "user", "pass", port);
+            bridge.Start();
+            using (var client = Connect(port))
+            {
+                client.GetStream().Write(Encoding.ASCII.GetBytes($"CONNECT 127.0.0.1:{upstream.EchoPort} HTTP/1.1\r\n\r\n"));
+                target.AcceptTcpClient().Close();
+            }
+            Thread.Sleep(1500);
+            Assert.False(target.Pending());
+            bridge.Stop();
             target.Stop();
         }
 

@@ -138,7 +138,8 @@ namespace Mivetro.SocksHelper
             // When the SOCKS side ends, a fresh SOCKS connection is opened and another 200 reply
             // is sent on the same client stream, repeating until Stop is called or the client
             // closes.
-            while (!token.IsCancellationRequested)
+            while (!token.IsCancellationRequested &&
+                   !(httpClient.Client.Poll(0, SelectMode.SelectRead) && httpClient.Available == 0))
             {
                 try
                 {
