@@ -156,7 +156,6 @@ namespace Mivetro.SocksHelper
 
                     // SOCKS 一端断开就准备重连；客户端断开则结束
                     await Task.WhenAny(t1, t2);
-                    if (t1.IsCompleted) return;
                     Console.WriteLine("连接断开，准备重连...");
                 }
                 catch (Exception ex)
