@@ -105,25 +105,25 @@ public partial class ExpressionEvaluator
             var right = new Int64Value(3);
             Assert.Equal(new[] { 0L, -64, -1, 32, -1, -2, -24, -5, -2, 0x100000005 }, new[]
             {
-                ComparisonOperators.DispatchIndirect(left, right),
-                ComparisonOperators.DispatchIndirectAlt(left, right),
-                ComparisonOperators.DispatchNand(left, right),
-                ComparisonOperators.DispatchCompare(left, right),
-                ComparisonOperators.DispatchBinaryOp(left, right),
-                ComparisonOperators.DispatchRemainder(left, right),
-                ComparisonOperators.DispatchMultiply(left, right),
-                ComparisonOperators.DispatchPairOp(left, right),
-                ComparisonOperators.DispatchPairOpAlt(left, right),
-                ComparisonOperators.DispatchUnary(new Int64Value(0x100000005)),
+                NativeIntValue.DispatchIndirect(left, right),
+                NativeIntValue.DispatchIndirectAlt(left, right),
+                NativeIntValue.DispatchNand(left, right),
+                NativeIntValue.DispatchCompare(left, right),
+                NativeIntValue.DispatchBinaryOp(left, right),
+                NativeIntValue.DispatchRemainder(left, right),
+                NativeIntValue.DispatchMultiply(left, right),
+                NativeIntValue.DispatchPairOp(left, right),
+                NativeIntValue.DispatchPairOpAlt(left, right),
+                NativeIntValue.DispatchUnary(new Int64Value(0x100000005)),
             }.Select(result => result.ReadInt64()));
 
-            var native = new ComparisonOperators(new IntPtr(-2));
+            var native = new NativeIntValue(new IntPtr(-2));
             Assert.Equal((254, (sbyte)-2, (short)-2, (ushort)0xFFFE), (native.ReadByte(), native.ReadSByte(), native.ReadInt16(), native.ReadUInt16()));
             Assert.Equal((-2, 0xFFFFFFFEU, -2L, ulong.MaxValue - 1), (native.ReadInt32(), native.ReadUInt32(), native.ReadInt64(), native.ReadUInt64()));
             Assert.Equal((-2f, -2d, new IntPtr(-2)), (native.ReadSingle(), native.ToDouble(), native.ToIntPtr()));
             Assert.Equal(new UIntPtr(ulong.MaxValue - 1), native.ReadUIntPtr());
             Assert.True(native.ReadBoolean());
-            Assert.False(new ComparisonOperators(IntPtr.Zero).ReadBoolean());
+            Assert.False(new NativeIntValue(IntPtr.Zero).ReadBoolean());
         }
     }
 
@@ -150,8 +150,8 @@ public partial class ExpressionEvaluator
             Assert.Equal(0xFFFFFFFFU, shortValue.ReadUInt32());
             Assert.Equal(-1, shortValue.AsCompound().ReadInt32());
             Assert.Equal(1, new BoolValue(true).AsCompound().ReadInt32());
-            Assert.Equal(-1, new SizedValueFactory(0xFFFFFFFF).AsCompound().ReadInt32());
-            Assert.Equal(-1, SizedValueFactory.NarrowToInt32(new SizedValueFactory(0xFFFFFFFF)).ReadInt32());
+            Assert.Equal(-1, new UIntValue(0xFFFFFFFF).AsCompound().ReadInt32());
+            Assert.Equal(-1, UIntValue.NarrowToInt32(new UIntValue(0xFFFFFFFF)).ReadInt32());
         }
     }
 
@@ -160,21 +160,21 @@ public partial class ExpressionEvaluator
         [Fact]
         public void ArithmeticCompareAndConversion()
         {
-            var one = new BinaryOperations(1f);
-            var four = new BinaryOperations(4f);
-            Assert.Equal(5f, BinaryOperations.Add(one, four).ReadSingle());
-            Assert.Equal(0.25f, BinaryOperations.Divide(one, four).ReadSingle());
-            Assert.Equal(4f, BinaryOperations.Quotient(four, one).ReadSingle());
-            Assert.Equal(1f, BinaryOperations.Remainder(new BinaryOperations(9f), four).ReadSingle());
-            Assert.Equal(-4f, BinaryOperations.Negate(four).ReadSingle());
-            Assert.Equal(4f, BinaryOperations.CopyFrom(four).ReadSingle());
+            var one = new FloatValue(1f);
+            var four = new FloatValue(4f);
+            Assert.Equal(5f, FloatValue.Add(one, four).ReadSingle());
+            Assert.Equal(0.25f, FloatValue.Divide(one, four).ReadSingle());
+            Assert.Equal(4f, FloatValue.Quotient(four, one).ReadSingle());
+            Assert.Equal(1f, FloatValue.Remainder(new FloatValue(9f), four).ReadSingle());
+            Assert.Equal(-4f, FloatValue.Negate(four).ReadSingle());
+            Assert.Equal(4f, FloatValue.CopyFrom(four).ReadSingle());
 
-            Assert.Equal(32, BinaryOperations.CompareTo(one, four).ReadInt32());
-            Assert.Equal(1, BinaryOperations.CompareTo(four, four).ReadInt32());
-            Assert.Equal(0, BinaryOperations.CompareTo(new BinaryOperations(float.NaN), one).ReadInt32());
+            Assert.Equal(32, FloatValue.CompareTo(one, four).ReadInt32());
+            Assert.Equal(1, FloatValue.CompareTo(four, four).ReadInt32());
+            Assert.Equal(0, FloatValue.CompareTo(new FloatValue(float.NaN), one).ReadInt32());
 
-            Assert.Equal(-1f, BinaryOperations.FromUInt64(new Int64Value(-1)).ReadSingle());
-            Assert.Equal(1.8446744e19f, BinaryOperations.FromUInt64(Unsigned(new Int64Value(-1))).ReadSingle());
+            Assert.Equal(-1f, FloatValue.FromUInt64(new Int64Value(-1)).ReadSingle());
+            Assert.Equal(1.8446744e19f, FloatValue.FromUInt64(Unsigned(new Int64Value(-1))).ReadSingle());
         }
     }
 

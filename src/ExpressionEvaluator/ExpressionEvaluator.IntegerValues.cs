@@ -293,18 +293,18 @@ public partial class ExpressionEvaluator
         }
     }
 
-    private sealed partial class SizedValueFactory : Operand
+    private sealed partial class UIntValue : Operand
     {
         private uint unsignedValue;
 
-        public SizedValueFactory(uint value)
+        public UIntValue(uint value)
         {
             this.unsignedValue = value;
         }
 
         public override Operand Clone()
         {
-            return new SizedValueFactory(this.unsignedValue);
+            return new UIntValue(this.unsignedValue);
         }
 
         public override sbyte ReadSByte()
@@ -390,13 +390,13 @@ public partial class ExpressionEvaluator
         }
     }
 
-    private sealed partial class ComparisonOperators : PrimitiveValue
+    private sealed partial class NativeIntValue : PrimitiveValue
     {
         private Operand inner;
 
         private IntPtr handle;
 
-        public ComparisonOperators(IntPtr handle)
+        public NativeIntValue(IntPtr handle)
         {
             this.handle = handle;
             this.inner = FromNativeInt(handle);
@@ -505,7 +505,7 @@ public partial class ExpressionEvaluator
 
         public override Operand Clone()
         {
-            return new ComparisonOperators(this.handle);
+            return new NativeIntValue(this.handle);
         }
 
         public static Operand DispatchMultiply(Operand left, Operand right)

@@ -177,11 +177,11 @@ public partial class ExpressionEvaluator
 		}
 	}
 
-	private sealed partial class BinaryOperations : PrimitiveValue
+	private sealed partial class FloatValue : PrimitiveValue
 	{
 		private float floatValue;
 
-		public BinaryOperations(float value)
+		public FloatValue(float value)
 		{
 			floatValue = value;
 		}
@@ -190,7 +190,7 @@ public partial class ExpressionEvaluator
 		{
 			float num = left.ReadSingle();
 			float num2 = right.ReadSingle();
-			return new BinaryOperations(num / num2);
+			return new FloatValue(num / num2);
 		}
 
 		public override double ToDouble()
@@ -216,7 +216,7 @@ public partial class ExpressionEvaluator
 		public static Operand Quotient(Operand left, Operand right)
 		{
 			float num = left.ReadSingle();
-			return new BinaryOperations(num / right.ReadSingle());
+			return new FloatValue(num / right.ReadSingle());
 		}
 
 		public override uint ReadUInt32()
@@ -226,7 +226,7 @@ public partial class ExpressionEvaluator
 
 		public override Operand Clone()
 		{
-			return new BinaryOperations(floatValue);
+			return new FloatValue(floatValue);
 		}
 
 		public override ulong ReadUInt64()
@@ -237,7 +237,7 @@ public partial class ExpressionEvaluator
 		public static Operand CopyFrom(Operand source)
 		{
 			float num = source.ReadSingle();
-			return new BinaryOperations(num);
+			return new FloatValue(num);
 		}
 
 		public override int ReadInt32()
@@ -269,7 +269,7 @@ public partial class ExpressionEvaluator
 		public static Operand Negate(Operand value)
 		{
 			float num = -value.ReadSingle();
-			return new BinaryOperations(num);
+			return new FloatValue(num);
 		}
 
 		/// <summary>
@@ -306,21 +306,21 @@ public partial class ExpressionEvaluator
 			{
 				num = (float) bits;
 			}
-			return new BinaryOperations(num);
+			return new FloatValue(num);
 		}
 
 		public static Operand Add(Operand left, Operand right)
 		{
 			float num = left.ReadSingle();
 			float num2 = right.ReadSingle();
-			return new BinaryOperations(num + num2);
+			return new FloatValue(num + num2);
 		}
 
 		public static Operand Remainder(Operand left, Operand right)
 		{
 			float num = left.ReadSingle();
 			float num2 = right.ReadSingle();
-			return new BinaryOperations(num % num2);
+			return new FloatValue(num % num2);
 		}
 
 		public override nuint ReadUIntPtr()
