@@ -9,7 +9,7 @@ public partial class ExpressionEvaluator
     /// <summary>Sets bit 2, which asks an operation for unsigned handling.</summary>
     private static Operand Unsigned(Operand operand)
     {
-        operand.SetIndex(2);
+        operand.SetFlags(2);
         return operand;
     }
 
@@ -22,10 +22,10 @@ public partial class ExpressionEvaluator
             Assert.Equal(0, Int64Value.CompareValues(new Int64Value(-1), Unsigned(new Int64Value(1))).ReadInt32());
             Assert.Equal(1, Int64Value.CompareValues(new Int64Value(5), new Int64Value(5)).ReadInt32());
 
-            Assert.Equal(8, Int64Value.MultiplyValues(new Int64Value(long.MaxValue), new Int64Value(2)).GetDepth());
+            Assert.Equal(8, Int64Value.MultiplyValues(new Int64Value(long.MaxValue), new Int64Value(2)).GetFlags());
             var minusOne = Int64Value.MultiplyValues(new Int64Value(-1), new Int64Value(1));
-            Assert.Equal((-1L, 0), (minusOne.ReadInt64(), minusOne.GetDepth()));
-            Assert.Equal(4, Int64Value.MultiplyValues(new Int64Value(-1), Unsigned(new Int64Value(2))).GetDepth());
+            Assert.Equal((-1L, 0), (minusOne.ReadInt64(), minusOne.GetFlags()));
+            Assert.Equal(4, Int64Value.MultiplyValues(new Int64Value(-1), Unsigned(new Int64Value(2))).GetFlags());
 
             Assert.Equal(-1L, Int64Value.RemainderValues(new Int64Value(-7), new Int64Value(2)).ReadInt64());
         }
@@ -37,10 +37,10 @@ public partial class ExpressionEvaluator
             Assert.Equal(0x30L, Int64Value.And(new Int64Value(0xF0), new Int64Value(0x3C)).ReadInt64());
 
             var signed = Int64Value.Add(new Int64Value(long.MaxValue), new Int64Value(1));
-            Assert.Equal((long.MinValue, 8), (signed.ReadInt64(), signed.GetDepth()));
+            Assert.Equal((long.MinValue, 8), (signed.ReadInt64(), signed.GetFlags()));
             var carry = Int64Value.Add(new Int64Value(-1), Unsigned(new Int64Value(1)));
-            Assert.Equal((0L, 4), (carry.ReadInt64(), carry.GetDepth()));
-            Assert.Equal(0, Int64Value.Add(new Int64Value(-1), new Int64Value(1)).GetDepth());
+            Assert.Equal((0L, 4), (carry.ReadInt64(), carry.GetFlags()));
+            Assert.Equal(0, Int64Value.Add(new Int64Value(-1), new Int64Value(1)).GetFlags());
 
             Assert.Equal(-3L, Int64Value.Divide(new Int64Value(-7), new Int64Value(2)).ReadInt64());
             Assert.Equal(long.MaxValue, Int64Value.Divide(new Int64Value(-2), Unsigned(new Int64Value(2))).ReadInt64());
@@ -60,14 +60,14 @@ public partial class ExpressionEvaluator
             Assert.Equal(0, IntValue.SelectLess(new IntValue(-1), Unsigned(new IntValue(1))).ReadInt32());
             Assert.Equal(1, IntValue.SelectLess(new IntValue(5), new IntValue(5)).ReadInt32());
 
-            Assert.Equal(8, IntValue.Multiply(new IntValue(int.MaxValue), new IntValue(2)).GetDepth());
+            Assert.Equal(8, IntValue.Multiply(new IntValue(int.MaxValue), new IntValue(2)).GetFlags());
             var minusOne = IntValue.Multiply(new IntValue(-1), new IntValue(1));
-            Assert.Equal((-1, 0), (minusOne.ReadInt32(), minusOne.GetDepth()));
-            Assert.Equal(4, IntValue.Multiply(new IntValue(-1), Unsigned(new IntValue(2))).GetDepth());
+            Assert.Equal((-1, 0), (minusOne.ReadInt32(), minusOne.GetFlags()));
+            Assert.Equal(4, IntValue.Multiply(new IntValue(-1), Unsigned(new IntValue(2))).GetFlags());
             var signed = IntValue.Add(new IntValue(int.MaxValue), new IntValue(1));
-            Assert.Equal((int.MinValue, 8), (signed.ReadInt32(), signed.GetDepth()));
+            Assert.Equal((int.MinValue, 8), (signed.ReadInt32(), signed.GetFlags()));
             var carry = IntValue.Add(new IntValue(-1), Unsigned(new IntValue(1)));
-            Assert.Equal((0, 4), (carry.ReadInt32(), carry.GetDepth()));
+            Assert.Equal((0, 4), (carry.ReadInt32(), carry.GetFlags()));
 
             Assert.Equal(-3, IntValue.Divide(new IntValue(-7), new IntValue(2)).ReadInt32());
             Assert.Equal(int.MaxValue, IntValue.Divide(new IntValue(-2), Unsigned(new IntValue(2))).ReadInt32());
@@ -197,11 +197,11 @@ public partial class ExpressionEvaluator
         public void ToNumericValueFlagsOutOfRange()
         {
             var minus = DoubleValue.ToNumericValue(new DoubleValue(-1.5));
-            Assert.Equal((-1L, 0), (minus.ReadInt64(), minus.GetDepth()));
-            Assert.Equal(8, DoubleValue.ToNumericValue(new DoubleValue(1e19)).GetDepth());
+            Assert.Equal((-1L, 0), (minus.ReadInt64(), minus.GetFlags()));
+            Assert.Equal(8, DoubleValue.ToNumericValue(new DoubleValue(1e19)).GetFlags());
             var large = DoubleValue.ToNumericValue(Unsigned(new DoubleValue(1e19)));
-            Assert.Equal((10000000000000000000UL, 0), (large.ReadUInt64(), large.GetDepth()));
-            Assert.Equal(8, DoubleValue.ToNumericValue(new DoubleValue(double.NaN)).GetDepth());
+            Assert.Equal((10000000000000000000UL, 0), (large.ReadUInt64(), large.GetFlags()));
+            Assert.Equal(8, DoubleValue.ToNumericValue(new DoubleValue(double.NaN)).GetFlags());
         }
     }
 

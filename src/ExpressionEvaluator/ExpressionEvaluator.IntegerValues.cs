@@ -17,8 +17,8 @@ public partial class ExpressionEvaluator
         {
             int flags = 0;
             // The result holds 1 for equal and 32 for less. Greater leaves it 0. Bit 2 of the
-            // right operand's depth picks an unsigned rather than a signed comparison.
-            if ((right.GetDepth() & 2) != 0)
+            // right operand's flags picks an unsigned rather than a signed comparison.
+            if ((right.GetFlags() & 2) != 0)
             {
                 ulong leftValue = left.ReadUInt64();
                 ulong rightValue = right.ReadUInt64();
@@ -95,9 +95,9 @@ public partial class ExpressionEvaluator
         public static Operand MultiplyValues(Operand left, Operand right)
         {
             Int64Value result;
-            // Only the right operand's depth bit 2 chooses unsigned handling, and the left operand
+            // Only bit 2 of the right operand's flags chooses unsigned handling, and the left operand
             // is read the same way.
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 WideProduct unsignedProduct = new WideProduct();
                 unsignedProduct.MultiplyWide(left.ReadUInt64(), right.ReadUInt64());
@@ -106,7 +106,7 @@ public partial class ExpressionEvaluator
                 // the product.
                 if (unsignedProduct.HighValue != 0UL)
                 {
-                    result.SetIndex(4);
+                    result.SetFlags(4);
                 }
                 return result;
             }
@@ -123,7 +123,7 @@ public partial class ExpressionEvaluator
             long expectedHigh = (long)signedProduct.Value >= 0L ? 0L : -1L;
             if ((long)signedProduct.HighValue != expectedHigh)
             {
-                result.SetIndex(8);
+                result.SetFlags(8);
             }
             return result;
         }
@@ -137,7 +137,7 @@ public partial class ExpressionEvaluator
         {
             // A zero divisor throws DivideByZeroException on either path. In the signed path the
             // result takes the sign of the dividend, so -7 % 2 is -1.
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 ulong leftValue = left.ReadUInt64();
                 ulong rightValue = right.ReadUInt64();
@@ -229,14 +229,14 @@ public partial class ExpressionEvaluator
             Int64Value result;
             // Flags as in MultiplyValues: 4 when the unsigned sum carries out of 64 bits, 8 when
             // the signed sum takes a sign that neither operand has.
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 ulong leftValue = left.ReadUInt64();
                 ulong sum = leftValue + right.ReadUInt64();
                 result = new Int64Value((long)sum);
                 if (sum < leftValue)
                 {
-                    result.SetIndex(4);
+                    result.SetFlags(4);
                 }
                 return result;
             }
@@ -245,7 +245,7 @@ public partial class ExpressionEvaluator
             result = new Int64Value(leftSigned + rightSigned);
             if (((leftSigned ^ result.longValue) & (rightSigned ^ result.longValue)) < 0L)
             {
-                result.SetIndex(8);
+                result.SetFlags(8);
             }
             return result;
         }
@@ -253,7 +253,7 @@ public partial class ExpressionEvaluator
         public static Operand Divide(Operand left, Operand right)
         {
             // A zero divisor throws DivideByZeroException on either path.
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 return new Int64Value((long)(left.ReadUInt64() / right.ReadUInt64()));
             }
@@ -268,7 +268,7 @@ public partial class ExpressionEvaluator
         public static Operand ShiftRight(Operand left, Operand right)
         {
             // Unsigned shifts in zeros; signed copies the sign bit.
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 return new Int64Value((long)(left.ReadUInt64() >> right.ReadInt32()));
             }
@@ -658,12 +658,12 @@ public partial class ExpressionEvaluator
         /// The flags value: bit 2, set by the caller, asks for unsigned handling; a result carries
         /// 4 for unsigned overflow and 8 for signed overflow or out of range.
         /// </summary>
-        public int GetDepth()
+        public int GetFlags()
         {
             return this.flags;
         }
 
-        public void SetIndex(int value)
+        public void SetFlags(int value)
         {
             this.flags = value;
         }
@@ -887,7 +887,7 @@ public partial class ExpressionEvaluator
         public static Operand SelectLess(Operand left, Operand right)
         {
             int flags = 0;
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 uint leftValue = left.ReadUInt32();
                 uint rightValue = right.ReadUInt32();
@@ -923,19 +923,19 @@ public partial class ExpressionEvaluator
         private static Operand Narrow(Operand right, ulong unsignedResult, long signedResult)
         {
             IntValue result;
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 result = new IntValue((int)unsignedResult);
                 if (unsignedResult > uint.MaxValue)
                 {
-                    result.SetIndex(4);
+                    result.SetFlags(4);
                 }
                 return result;
             }
             result = new IntValue((int)signedResult);
             if (signedResult != result.intValue)
             {
-                result.SetIndex(8);
+                result.SetFlags(8);
             }
             return result;
         }
@@ -955,7 +955,7 @@ public partial class ExpressionEvaluator
         public static Operand Divide(Operand left, Operand right)
         {
             // A zero divisor throws DivideByZeroException on either path.
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 return new IntValue((int)(left.ReadUInt32() / right.ReadUInt32()));
             }
@@ -964,7 +964,7 @@ public partial class ExpressionEvaluator
 
         public static Operand Modulo(Operand left, Operand right)
         {
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 return new IntValue((int)(left.ReadUInt32() % right.ReadUInt32()));
             }
@@ -979,7 +979,7 @@ public partial class ExpressionEvaluator
         public static Operand ShiftRight(Operand left, Operand right)
         {
             // Unsigned shifts in zeros; signed copies the sign bit.
-            if ((right.GetDepth() & 2) != 0)
+            if ((right.GetFlags() & 2) != 0)
             {
                 return new IntValue((int)(left.ReadUInt32() >> right.ReadInt32()));
             }

@@ -296,9 +296,9 @@ public partial class ExpressionEvaluator
 		{
 			ulong bits = value.ReadUInt64();
 			float num;
-			// Bit 2 of the depth selects an unsigned read of the 64 bits. Otherwise they are taken
+			// Bit 2 of the flags selects an unsigned read of the 64 bits. Otherwise they are taken
 			// as signed, so all ones gives -1f rather than about 1.8e19.
-			if ((value.GetDepth() & 2) == 0)
+			if ((value.GetFlags() & 2) == 0)
 			{
 				num = (long) bits;
 			}
@@ -474,7 +474,7 @@ public partial class ExpressionEvaluator
 		}
 
 		/// <summary>
-		/// Converts to a 64-bit integer and sets flag 8 in the result's index when the source is
+		/// Converts to a 64-bit integer and sets flag 8 on the result when the source is
 		/// out of range for the target. NaN fails every range test and always sets it.
 		/// </summary>
 		public static Operand ToNumericValue(Operand value)
@@ -483,7 +483,7 @@ public partial class ExpressionEvaluator
 			ulong bits = (ulong) (long) number;
 			int flags = 0;
 			// Unsigned target: the accepted range is above -1 and below 2^64.
-			if ((value.GetDepth() & 2) != 0)
+			if ((value.GetFlags() & 2) != 0)
 			{
 				if (!(number > -1d && number < 1.8446744073709552E+19))
 				{
@@ -500,7 +500,7 @@ public partial class ExpressionEvaluator
 				flags |= 8;
 			}
 			Operand result = new Int64Value((long) bits);
-			result.SetIndex(flags);
+			result.SetFlags(flags);
 			return result;
 		}
 
