@@ -105,16 +105,16 @@ public partial class ExpressionEvaluator
             var right = new Int64Value(3);
             Assert.Equal(new[] { 0L, -64, -1, 32, -1, -2, -24, -5, -2, 0x100000005 }, new[]
             {
-                NativeIntValue.DispatchIndirect(left, right),
-                NativeIntValue.DispatchIndirectAlt(left, right),
+                NativeIntValue.DispatchAnd(left, right),
+                NativeIntValue.DispatchShiftLeft(left, right),
                 NativeIntValue.DispatchNand(left, right),
                 NativeIntValue.DispatchCompare(left, right),
-                NativeIntValue.DispatchBinaryOp(left, right),
+                NativeIntValue.DispatchShiftRight(left, right),
                 NativeIntValue.DispatchRemainder(left, right),
                 NativeIntValue.DispatchMultiply(left, right),
-                NativeIntValue.DispatchPairOp(left, right),
-                NativeIntValue.DispatchPairOpAlt(left, right),
-                NativeIntValue.DispatchUnary(new Int64Value(0x100000005)),
+                NativeIntValue.DispatchAdd(left, right),
+                NativeIntValue.DispatchDivide(left, right),
+                NativeIntValue.DispatchWrap(new Int64Value(0x100000005)),
             }.Select(result => result.ReadInt64()));
 
             var native = new NativeIntValue(new IntPtr(-2));

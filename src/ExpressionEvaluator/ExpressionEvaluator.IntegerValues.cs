@@ -406,7 +406,7 @@ public partial class ExpressionEvaluator
         /// Each Dispatch method routes to the 64-bit or 32-bit implementation, depending on the
         /// process pointer size.
         /// </summary>
-        public static Operand DispatchIndirect(Operand left, Operand right)
+        public static Operand DispatchAnd(Operand left, Operand right)
         {
             if (IntPtr.Size != 4)
             {
@@ -415,7 +415,7 @@ public partial class ExpressionEvaluator
             return IntValue.And(left, right);
         }
 
-        public static Operand DispatchIndirectAlt(Operand left, Operand right)
+        public static Operand DispatchShiftLeft(Operand left, Operand right)
         {
             if (IntPtr.Size != 4)
             {
@@ -452,7 +452,7 @@ public partial class ExpressionEvaluator
             return IntValue.SelectLess(left, right);
         }
 
-        public static Operand DispatchBinaryOp(Operand left, Operand right)
+        public static Operand DispatchShiftRight(Operand left, Operand right)
         {
             if (IntPtr.Size != 4)
             {
@@ -517,7 +517,7 @@ public partial class ExpressionEvaluator
             return IntValue.Multiply(left, right);
         }
 
-        public static Operand DispatchPairOp(Operand left, Operand right)
+        public static Operand DispatchAdd(Operand left, Operand right)
         {
             if (IntPtr.Size != 4)
             {
@@ -526,7 +526,7 @@ public partial class ExpressionEvaluator
             return IntValue.Add(left, right);
         }
 
-        public static Operand DispatchUnary(Operand operand)
+        public static Operand DispatchWrap(Operand operand)
         {
             if (IntPtr.Size != 4)
             {
@@ -558,7 +558,7 @@ public partial class ExpressionEvaluator
             return typeof(IntPtr);
         }
 
-        public static Operand DispatchPairOpAlt(Operand left, Operand right)
+        public static Operand DispatchDivide(Operand left, Operand right)
         {
             if (IntPtr.Size != 4)
             {
