@@ -56,9 +56,9 @@ public partial class ExpressionEvaluator
         [Fact]
         public void StaticsFollowTheUnsignedBit()
         {
-            Assert.Equal(32, IntValue.SelectLess(new IntValue(-1), new IntValue(1)).ReadInt32());
-            Assert.Equal(0, IntValue.SelectLess(new IntValue(-1), Unsigned(new IntValue(1))).ReadInt32());
-            Assert.Equal(1, IntValue.SelectLess(new IntValue(5), new IntValue(5)).ReadInt32());
+            Assert.Equal(32, IntValue.CompareValues(new IntValue(-1), new IntValue(1)).ReadInt32());
+            Assert.Equal(0, IntValue.CompareValues(new IntValue(-1), Unsigned(new IntValue(1))).ReadInt32());
+            Assert.Equal(1, IntValue.CompareValues(new IntValue(5), new IntValue(5)).ReadInt32());
 
             Assert.Equal(8, IntValue.Multiply(new IntValue(int.MaxValue), new IntValue(2)).GetFlags());
             var minusOne = IntValue.Multiply(new IntValue(-1), new IntValue(1));

@@ -449,7 +449,7 @@ public partial class ExpressionEvaluator
             {
                 return Int64Value.CompareValues(left, right);
             }
-            return IntValue.SelectLess(left, right);
+            return IntValue.CompareValues(left, right);
         }
 
         public static Operand DispatchShiftRight(Operand left, Operand right)
@@ -884,7 +884,7 @@ public partial class ExpressionEvaluator
         /// <summary>
         /// The 32-bit twin of Int64Value.CompareValues: 1 for equal, 32 for less, 0 for greater.
         /// </summary>
-        public static Operand SelectLess(Operand left, Operand right)
+        public static Operand CompareValues(Operand left, Operand right)
         {
             int flags = 0;
             if ((right.GetFlags() & 2) != 0)
