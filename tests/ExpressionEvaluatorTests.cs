@@ -135,7 +135,7 @@ public partial class ExpressionEvaluator
             var product = new WideProduct();
             product.MultiplyWide(1UL << 32, 1UL << 32);
             Assert.Equal((0UL, 1UL), (product.Value, product.HighValue));
-            product.Apply(-1, 1);
+            product.MultiplyWideSigned(-1, 1);
             Assert.Equal((ulong.MaxValue, ulong.MaxValue), (product.Value, product.HighValue));
         }
     }

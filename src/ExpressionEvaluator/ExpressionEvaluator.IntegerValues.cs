@@ -114,7 +114,7 @@ public partial class ExpressionEvaluator
             long leftValue = left.ReadInt64();
             long rightValue = right.ReadInt64();
             WideProduct signedProduct = new WideProduct();
-            signedProduct.Apply(leftValue, rightValue);
+            signedProduct.MultiplyWideSigned(leftValue, rightValue);
             result = new Int64Value((long)signedProduct.Value);
             // A signed product fits in 64 bits only when the upper word is the sign extension of
             // the lower word. That means 0 for a non-negative low word and -1 for a negative one.

@@ -12,7 +12,7 @@ public partial class ExpressionEvaluator
 		/// borrow carries into HighValue. For example, 1 (HighValue 0, Value 1) becomes Value
 		/// 0xFFFFFFFFFFFFFFFF and HighValue all ones, which is -1.
 		/// </summary>
-		public void Process()
+		public void Negate()
 		{
 			ulong low = Value;
 			Value = (ulong)-(long)Value;
@@ -27,7 +27,7 @@ public partial class ExpressionEvaluator
 		/// Multiplies the magnitudes as unsigned values, then negates the 128-bit product when
 		/// exactly one sign was negative.
 		/// </summary>
-		public void Apply(long left, long right)
+		public void MultiplyWideSigned(long left, long right)
 		{
 			bool leftNegative = left < 0;
 			if (leftNegative)
@@ -44,7 +44,7 @@ public partial class ExpressionEvaluator
 			MultiplyWide((ulong) left, (ulong) right);
 			if (leftNegative ^ rightNegative)
 			{
-				Process();
+				Negate();
 			}
 		}
 
