@@ -148,9 +148,9 @@ public partial class ExpressionEvaluator
             var shortValue = new ShortValue(-1);
             Assert.Equal(255, shortValue.ReadByte());
             Assert.Equal(0xFFFFFFFFU, shortValue.ReadUInt32());
-            Assert.Equal(-1, shortValue.AsCompound().ReadInt32());
-            Assert.Equal(1, new BoolValue(true).AsCompound().ReadInt32());
-            Assert.Equal(-1, new UIntValue(0xFFFFFFFF).AsCompound().ReadInt32());
+            Assert.Equal(-1, shortValue.AsPrimitive().ReadInt32());
+            Assert.Equal(1, new BoolValue(true).AsPrimitive().ReadInt32());
+            Assert.Equal(-1, new UIntValue(0xFFFFFFFF).AsPrimitive().ReadInt32());
             Assert.Equal(-1, UIntValue.NarrowToInt32(new UIntValue(0xFFFFFFFF)).ReadInt32());
         }
     }

@@ -350,7 +350,7 @@ public partial class ExpressionEvaluator
             return typeof(uint);
         }
 
-        public override PrimitiveValue AsCompound()
+        public override PrimitiveValue AsPrimitive()
         {
             return new IntValue(this.ReadInt32());
         }
@@ -674,7 +674,7 @@ public partial class ExpressionEvaluator
 
         public abstract void AssignValue(object value);
 
-        public abstract PrimitiveValue AsCompound();
+        public abstract PrimitiveValue AsPrimitive();
 
         public virtual Type GetValueType()
         {
@@ -775,7 +775,7 @@ public partial class ExpressionEvaluator
 
     private abstract class PrimitiveValue : Operand
     {
-        public override PrimitiveValue AsCompound()
+        public override PrimitiveValue AsPrimitive()
         {
             return this;
         }

@@ -118,9 +118,9 @@ public partial class ExpressionEvaluator
 			return (ushort) shortValue;
 		}
 
-		public override PrimitiveValue AsCompound()
+		public override PrimitiveValue AsPrimitive()
 		{
-			// Short operands are widened to a 32-bit IntValue before compound operations.
+			// Short operands are widened to a 32-bit IntValue before they are operated on.
 			return new IntValue(ReadInt32());
 		}
 
@@ -150,7 +150,7 @@ public partial class ExpressionEvaluator
 			boolValue = value;
 		}
 
-		public override PrimitiveValue AsCompound()
+		public override PrimitiveValue AsPrimitive()
 		{
 			return new IntValue(ReadInt32());
 		}
