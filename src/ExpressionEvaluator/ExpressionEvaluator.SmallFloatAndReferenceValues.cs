@@ -188,9 +188,7 @@ public partial class ExpressionEvaluator
 
 		public static Operand Divide(Operand left, Operand right)
 		{
-			float num = left.ReadSingle();
-			float num2 = right.ReadSingle();
-			return new FloatValue(num / num2);
+			return new FloatValue(left.ReadSingle() / right.ReadSingle());
 		}
 
 		public override double ToDouble()
@@ -215,8 +213,7 @@ public partial class ExpressionEvaluator
 
 		public static Operand Quotient(Operand left, Operand right)
 		{
-			float num = left.ReadSingle();
-			return new FloatValue(num / right.ReadSingle());
+			return new FloatValue(left.ReadSingle() / right.ReadSingle());
 		}
 
 		public override uint ReadUInt32()
@@ -236,8 +233,7 @@ public partial class ExpressionEvaluator
 
 		public static Operand CopyFrom(Operand source)
 		{
-			float num = source.ReadSingle();
-			return new FloatValue(num);
+			return new FloatValue(source.ReadSingle());
 		}
 
 		public override int ReadInt32()
@@ -247,18 +243,17 @@ public partial class ExpressionEvaluator
 
 		public override nint ToIntPtr()
 		{
-			long num;
+			long value;
 			// On 32-bit processes the value is truncated through int so it fits the pointer width.
 			if (IntPtr.Size != 4)
 			{
-				num = (long) floatValue;
+				value = (long) floatValue;
 			}
 			else
 			{
-				int num2 = (int) floatValue;
-				num = num2;
+				value = (int) floatValue;
 			}
-			return new IntPtr(num);
+			return new IntPtr(value);
 		}
 
 		public override object GetValue()
@@ -268,8 +263,7 @@ public partial class ExpressionEvaluator
 
 		public static Operand Negate(Operand value)
 		{
-			float num = -value.ReadSingle();
-			return new FloatValue(num);
+			return new FloatValue(-value.ReadSingle());
 		}
 
 		/// <summary>
@@ -278,14 +272,14 @@ public partial class ExpressionEvaluator
 		/// </summary>
 		public static Operand CompareTo(Operand left, Operand right)
 		{
-			float num = left.ReadSingle();
-			float num2 = right.ReadSingle();
+			float leftValue = left.ReadSingle();
+			float rightValue = right.ReadSingle();
 			int flags = 0;
-			if (num == num2)
+			if (leftValue == rightValue)
 			{
 				flags |= 1;
 			}
-			else if (num < num2)
+			else if (leftValue < rightValue)
 			{
 				flags |= 32;
 			}
@@ -295,47 +289,42 @@ public partial class ExpressionEvaluator
 		public static Operand FromUInt64(Operand value)
 		{
 			ulong bits = value.ReadUInt64();
-			float num;
+			float result;
 			// Bit 2 of the flags selects an unsigned read of the 64 bits. Otherwise they are taken
 			// as signed, so all ones gives -1f rather than about 1.8e19.
 			if ((value.GetFlags() & 2) == 0)
 			{
-				num = (long) bits;
+				result = (long) bits;
 			}
 			else
 			{
-				num = (float) bits;
+				result = bits;
 			}
-			return new FloatValue(num);
+			return new FloatValue(result);
 		}
 
 		public static Operand Add(Operand left, Operand right)
 		{
-			float num = left.ReadSingle();
-			float num2 = right.ReadSingle();
-			return new FloatValue(num + num2);
+			return new FloatValue(left.ReadSingle() + right.ReadSingle());
 		}
 
 		public static Operand Remainder(Operand left, Operand right)
 		{
-			float num = left.ReadSingle();
-			float num2 = right.ReadSingle();
-			return new FloatValue(num % num2);
+			return new FloatValue(left.ReadSingle() % right.ReadSingle());
 		}
 
 		public override nuint ReadUIntPtr()
 		{
-			ulong num;
+			ulong value;
 			if (IntPtr.Size != 4)
 			{
-				num = (ulong) floatValue;
+				value = (ulong) floatValue;
 			}
 			else
 			{
-				uint num2 = (uint) floatValue;
-				num = num2;
+				value = (uint) floatValue;
 			}
-			return new UIntPtr(num);
+			return new UIntPtr(value);
 		}
 
 		public override sbyte ReadSByte()
@@ -366,7 +355,7 @@ public partial class ExpressionEvaluator
 
 		public override char ToChar()
 		{
-			return (char) (ushort) floatValue;
+			return (char) floatValue;
 		}
 	}
 
@@ -381,9 +370,7 @@ public partial class ExpressionEvaluator
 
 		public static Operand Remainder(Operand left, Operand right)
 		{
-			double num = left.ToDouble();
-			double num2 = right.ToDouble();
-			return new DoubleValue(num % num2);
+			return new DoubleValue(left.ToDouble() % right.ToDouble());
 		}
 
 		public override Operand Clone()
@@ -393,17 +380,16 @@ public partial class ExpressionEvaluator
 
 		public override nuint ReadUIntPtr()
 		{
-			ulong num;
+			ulong value;
 			if (IntPtr.Size != 4)
 			{
-				num = (ulong) doubleValue;
+				value = (ulong) doubleValue;
 			}
 			else
 			{
-				uint num2 = (uint) doubleValue;
-				num = num2;
+				value = (uint) doubleValue;
 			}
-			return new UIntPtr(num);
+			return new UIntPtr(value);
 		}
 
 		public override long ReadInt64()
@@ -423,8 +409,7 @@ public partial class ExpressionEvaluator
 
 		public static Operand Negate(Operand value)
 		{
-			double num = value.ToDouble();
-			return new DoubleValue(-num);
+			return new DoubleValue(-value.ToDouble());
 		}
 
 		public override void AssignValue(object value)
@@ -436,29 +421,26 @@ public partial class ExpressionEvaluator
 
 		public static Operand Multiply(Operand left, Operand right)
 		{
-			double num = left.ToDouble();
-			double num2 = right.ToDouble();
-			return new DoubleValue(num * num2);
+			return new DoubleValue(left.ToDouble() * right.ToDouble());
 		}
 
 		public override char ToChar()
 		{
-			return (char) (ushort) doubleValue;
+			return (char) doubleValue;
 		}
 
 		public override nint ToIntPtr()
 		{
-			long num;
+			long value;
 			if (IntPtr.Size != 4)
 			{
-				num = (long) doubleValue;
+				value = (long) doubleValue;
 			}
 			else
 			{
-				int num2 = (int) doubleValue;
-				num = num2;
+				value = (int) doubleValue;
 			}
-			return new IntPtr(num);
+			return new IntPtr(value);
 		}
 
 		public override byte ReadByte()
@@ -468,9 +450,7 @@ public partial class ExpressionEvaluator
 
 		public static Operand Divide(Operand left, Operand right)
 		{
-			double num = left.ToDouble();
-			double num2 = right.ToDouble();
-			return new DoubleValue(num / num2);
+			return new DoubleValue(left.ToDouble() / right.ToDouble());
 		}
 
 		/// <summary>
