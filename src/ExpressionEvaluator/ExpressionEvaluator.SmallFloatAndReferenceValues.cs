@@ -465,17 +465,17 @@ public partial class ExpressionEvaluator
 			// Unsigned target: the accepted range is above -1 and below 2^64.
 			if ((value.GetFlags() & 2) != 0)
 			{
-				if (!(number > -1d && number < 1.8446744073709552E+19))
+				if (!(number > -1d && number < ulong.MaxValue))
 				{
 					flags |= 8;
 				}
-				if (number >= 9.223372036854776E+18)
+				if (number >= long.MaxValue)
 				{
-					ulong shifted = (ulong) (number - 9.223372036854776E+18);
+					ulong shifted = (ulong) (number - long.MaxValue);
 					bits = (ulong) ((long) shifted + long.MinValue);
 				}
 			}
-			else if (!(number > -9.223372036854778E+18 && number < 9.223372036854776E+18))
+			else if (!(number > -9.223372036854778E+18 && number < long.MaxValue))
 			{
 				flags |= 8;
 			}
