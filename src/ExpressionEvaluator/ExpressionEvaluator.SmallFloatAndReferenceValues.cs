@@ -1,8 +1,6 @@
 using System;
 using System.Reflection;
 
-using System.Runtime.CompilerServices;
-
 public partial class ExpressionEvaluator
 {
 	private sealed partial class WideProduct
