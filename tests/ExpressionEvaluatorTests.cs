@@ -78,7 +78,6 @@ public partial class ExpressionEvaluator
             Assert.Equal(-4, IntValue.ShiftRight(new IntValue(-8), new IntValue(1)).ReadInt32());
             Assert.Equal(int.MaxValue - 3, IntValue.ShiftRight(new IntValue(-8), Unsigned(new IntValue(1))).ReadInt32());
             Assert.Equal(~0x30, IntValue.BitwiseNand(new IntValue(0xF0), new IntValue(0x3C)).ReadInt32());
-            Assert.Equal(~0xFC, IntValue.BitwiseNor(new IntValue(0xF0), new IntValue(0x3C)).ReadInt32());
             Assert.Equal(5, IntValue.Wrap(new Int64Value(0x100000005)).ReadInt32());
         }
 

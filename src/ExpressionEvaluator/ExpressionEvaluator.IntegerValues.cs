@@ -994,11 +994,6 @@ public partial class ExpressionEvaluator
             return new IntValue(left.ReadInt32() & right.ReadInt32());
         }
 
-        public static Operand BitwiseNor(Operand left, Operand right)
-        {
-            return new IntValue(~(left.ReadInt32() | right.ReadInt32()));
-        }
-
         public static Operand Wrap(Operand operand)
         {
             return new IntValue(operand.ReadInt32());
